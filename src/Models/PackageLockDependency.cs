@@ -11,5 +11,5 @@ public sealed class PackageLockDependency
     public string Resolved { get; set; }
     public bool Missing { get; set; }
     public bool Dev { get; set; }
-    public Dictionary<string, PackageLockDependency> Dependencies { get; set; }
+    public Dictionary<string, PackageLockDependency> Dependencies { get; set; } = new();
 }
