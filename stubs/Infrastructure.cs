@@ -108,7 +108,19 @@ namespace Peldera.SourceResolver.Infrastructure.FileSystem
 
         public void WriteFile(string path, string content) => File.WriteAllText(path, content);
 
-        public void RestoreContent(string path, string content) => File.WriteAllText(path, content);
+        /// <summary>
+        /// Null content, read from a file that did not exist, removes the file again.
+        /// </summary>
+        public void RestoreContent(string path, string content)
+        {
+            if (content == null)
+            {
+                File.Delete(path);
+                return;
+            }
+
+            File.WriteAllText(path, content);
+        }
     }
 
     public static class FileFolderUtils
