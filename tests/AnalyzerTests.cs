@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
@@ -13,10 +12,7 @@ public class AnalyzerTests
     private static async Task<DependencyResolutionConfiguration> Plan(TempFolder folder, ScanArguments scanArguments)
     {
         using IContainer container = TestHost.Build(scanArguments);
-        string[] files = Directory.EnumerateFiles(folder.Path, "*", SearchOption.AllDirectories)
-            .Select(file => Path.GetRelativePath(folder.Path, file))
-            .ToArray();
-        return await container.Resolve<IResolveOptionsAnalyzer>().GenerateResolveOptions(files, folder.Path, scanArguments);
+        return await TestHost.Plan(container, folder, scanArguments);
     }
 
     [Fact]

@@ -35,10 +35,7 @@ public static class TestHost
     public static async Task<List<DependencyResolutionResult>> Scan(TempFolder folder, ScanArguments scanArguments, ICommandExecutor? commandExecutor = null)
     {
         using IContainer container = Build(scanArguments, commandExecutor);
-        List<string> files = Directory.EnumerateFiles(folder.Path, "*", SearchOption.AllDirectories)
-            .Select(file => System.IO.Path.GetRelativePath(folder.Path, file))
-            .ToList();
-        DependencyResolutionConfiguration plan = await container.Resolve<IResolveOptionsAnalyzer>().GenerateResolveOptions(files, folder.Path, scanArguments);
+        DependencyResolutionConfiguration plan = await Plan(container, folder, scanArguments);
         List<DependencyResolutionResult> results = new();
         using IScanMetadataCollectionScope scope = new ScanMetadataCollectionScope("test");
         foreach ((string file, ResolveOptions options) in plan.FileResolveConfigurations)
@@ -50,6 +47,14 @@ public static class TestHost
         }
 
         return results;
+    }
+
+    public static Task<DependencyResolutionConfiguration> Plan(IContainer container, TempFolder folder, ScanArguments scanArguments)
+    {
+        List<string> files = Directory.EnumerateFiles(folder.Path, "*", SearchOption.AllDirectories)
+            .Select(file => System.IO.Path.GetRelativePath(folder.Path, file))
+            .ToList();
+        return container.Resolve<IResolveOptionsAnalyzer>().GenerateResolveOptions(files, folder.Path, scanArguments);
     }
 
     /// <summary>
