@@ -56,9 +56,11 @@ public class RuleTests
 
         NpmListResult child = await Tree(tree, tree, Path.Combine(Path.GetTempPath(), "a"), workspaces);
         NpmListResult root = await Tree(tree, tree, Path.Combine(Path.GetTempPath(), "root"), workspaces);
+        NpmListResult childWithoutDependencies = await Tree(tree, tree, Path.Combine(Path.GetTempPath(), "b"), workspaces);
 
         Assert.Equal("x", Assert.Single(child.Dependencies).Key);
         Assert.Equal("z", Assert.Single(root.Dependencies).Key);
+        Assert.Empty(childWithoutDependencies.Dependencies);
     }
 
     [Theory]
