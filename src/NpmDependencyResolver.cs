@@ -106,23 +106,28 @@ namespace Peldera.SourceResolver.Npm
                 BuildProxies(configFile);
             }
 
-            await TryResolveDependenciesNewTree(_npmService, baseDirectory, relativeFilePath, resolveOptions);
-
-            // Only these two package-manager errors trigger the fallback. Statuses such as
-            // LernaNotInstalled or FailedWithPartialResults keep the result of the first attempt.
-            var shouldFallback = _dependencyResolutionService.GetDependencyResolverStatus() is DependencyResolverStatus.ErrorUnknownReasonFromPackageManager or DependencyResolverStatus.ErrorReturnedFromPackageManager;
-            if (_scanArguments.ShouldResolvePartialResults &&
-                shouldFallback)
+            try
             {
-                await TryFallback(resolveOptions, baseDirectory, relativeFilePath);
+                await TryResolveDependenciesNewTree(_npmService, baseDirectory, relativeFilePath, resolveOptions);
+
+                // Only these two package-manager errors trigger the fallback. Statuses such as
+                // LernaNotInstalled or FailedWithPartialResults keep the result of the first attempt.
+                var shouldFallback = _dependencyResolutionService.GetDependencyResolverStatus() is DependencyResolverStatus.ErrorUnknownReasonFromPackageManager or DependencyResolverStatus.ErrorReturnedFromPackageManager;
+                if (_scanArguments.ShouldResolvePartialResults &&
+                    shouldFallback)
+                {
+                    await TryFallback(resolveOptions, baseDirectory, relativeFilePath);
+                }
             }
-
-            // The file is restored only when one of the rewriting steps could have run. A file
-            // created only by BuildProxies is restored with the content read before it existed.
-            if (_fileSystem.FileExists(configFile) 
-                && (_scanArguments.ShouldResolvePartialResults || !_scanArguments.Proxies.IsNullOrEmpty()))
+            finally
             {
-                _fileSystem.RestoreContent(configFile, configFileOriginalContent);
+                // The file is restored only when one of the rewriting steps could have run. A file
+                // created only by BuildProxies is restored with the content read before it existed.
+                if (_fileSystem.FileExists(configFile) 
+                    && (_scanArguments.ShouldResolvePartialResults || !_scanArguments.Proxies.IsNullOrEmpty()))
+                {
+                    _fileSystem.RestoreContent(configFile, configFileOriginalContent);
+                }
             }
 
             return EndDependencyResolution();
@@ -207,7 +212,7 @@ namespace Peldera.SourceResolver.Npm
                 // Fewer stored entries than top-level dependencies counts as partial. Entries can
                 // fall short because missing or versionless dependencies are skipped, and because
                 // duplicate name:version pairs merge into one key.
-                _dependencyResolutionService.SetDependencyResolverStatus(npmDependencyTree.Dependencies.Count > allDependencies.Count
+                _dependencyResolutionService.SetDependencyResolverStatus(npmDependencyTree.Dependencies?.Count > allDependencies.Count
                     ? DependencyResolverStatus.FailedWithPartialResults
                     : DependencyResolverStatus.Ok);
             }

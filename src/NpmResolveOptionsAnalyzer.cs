@@ -86,11 +86,12 @@ public sealed class NpmResolveOptionsAnalyzer : IResolveOptionsAnalyzer
                 // separate entries.
                 if (useLerna && scanArguments.ShouldUseHoistFlagWhenUseLerna || (workspacesProject != null && workspacesProject.Count > 0))
                 {
-                    // Nested packages are found by directory prefix. A root folder "a" also
-                    // matches sibling folders such as "ab".
+                    // Nested packages are found by directory prefix, ended by a separator so that
+                    // a root folder "a" does not match sibling folders such as "ab".
+                    string currentDirectory = Path.GetDirectoryName(currentPackageJson) ?? string.Empty;
                     List<string> lernaPackageJsons = packageJsons
                         .Where(d => !d.EqualsIgnoreCase(currentPackageJson) &&
-                                    (Path.GetDirectoryName(d) ?? string.Empty).StartsWith(Path.GetDirectoryName(currentPackageJson) ?? string.Empty))
+                                    (Path.GetDirectoryName(d) + Path.DirectorySeparatorChar).StartsWith(currentDirectory == string.Empty ? string.Empty : currentDirectory + Path.DirectorySeparatorChar))
                         .ToList();
 
                     // Nested files are ignored as standalone files, although workspace children

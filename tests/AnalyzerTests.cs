@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
@@ -33,18 +34,20 @@ public class AnalyzerTests
     }
 
     [Fact]
-    public async Task HoistedLernaRootFoldsItsPackagesIntoTheRoot()
+    public async Task HoistedLernaRootFoldsItsPackagesIntoTheRootButNotASiblingFolder()
     {
         using TempFolder folder = new TempFolder()
-            .Write("lerna.json", "{}")
-            .Write("package.json", "{}")
-            .Write("packages/x/package.json", "{}");
+            .Write("repo/lerna.json", "{}")
+            .Write("repo/package.json", "{}")
+            .Write("repo/packages/x/package.json", "{}")
+            .Write("repo-tools/package.json", "{}");
 
         DependencyResolutionConfiguration plan = await Plan(folder, new ScanArguments { ShouldUseHoistFlagWhenUseLerna = true });
 
-        NpmResolveOptions root = (NpmResolveOptions)Assert.Single(plan.FileResolveConfigurations).Value;
+        NpmResolveOptions root = (NpmResolveOptions)plan.FileResolveConfigurations["repo/package.json"];
         Assert.True(root.UseLerna && root.LernaHoist);
-        Assert.Equal(new[] { "packages/x/package.json" }, plan.IgnoreFiles);
+        Assert.Equal(new[] { "repo-tools/package.json", "repo/package.json" }, plan.FileResolveConfigurations.Keys.OrderBy(f => f, StringComparer.Ordinal));
+        Assert.Equal(new[] { "repo/packages/x/package.json" }, plan.IgnoreFiles);
     }
 
     [Fact]

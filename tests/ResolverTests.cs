@@ -78,6 +78,23 @@ public class ResolverTests
     }
 
     [Fact]
+    public async Task NpmrcIsRestoredWhenTheFallbackThrows()
+    {
+        const string npmrc = "fund=false\n";
+        using TempFolder folder = new TempFolder()
+            .Write("package.json", """{"dependencies": {"is-odd": "3.0.1"}, "devDependencies": null}""")
+            .Write(".npmrc", npmrc);
+        ScanArguments scanArguments = new() { ShouldResolvePartialResults = true };
+        scanArguments.Proxies.Add(new HttpProxy { Protocol = "https", Host = "127.0.0.1", Port = 9 });
+        ScriptedCommandExecutor executor = new(request => request.Command.StartsWith("npm install") || request.Command.StartsWith("npm config get registry")
+            ? ScriptedCommandExecutor.Answer(1, "", "npm error code E404")
+            : null);
+
+        Assert.NotNull(await Record.ExceptionAsync(() => TestHost.Scan(folder, scanArguments, executor)));
+        Assert.Equal(npmrc, folder.Read(".npmrc"));
+    }
+
+    [Fact]
     public async Task UnsetEnvironmentVariableLineIsRemovedBeforeNpmRuns()
     {
         const string npmrc = "fund=false\n//registry.npmjs.org/:_authToken=${NPM_MODULE_TEST_UNSET}\n";

@@ -63,6 +63,23 @@ public class RuleTests
         Assert.Empty(childWithoutDependencies.Dependencies);
     }
 
+    [Fact]
+    public async Task VersionAndConfigAreReadFromTheGivenNpmAsPrinted()
+    {
+        ScriptedCommandExecutor executor = Npm(new Dictionary<string, (int, string, string)>
+        {
+            ["/opt/npm6/npm --version"] = (0, "6.14.18", ""),
+            ["/opt/npm6/npm ls"] = (0, "{}", ""),
+            ["/opt/npm6/npm config get package-lock"] = (0, "true\n", "")
+        });
+        INpmCommandExecutor npm = NpmCommandExecutor(executor);
+
+        await npm.GenerateDependencyTree("/opt/npm6/npm", Path.GetTempPath(), null);
+
+        Assert.Contains(executor.Requests, r => r.Command == "/opt/npm6/npm ls --prod --all --json --package-lock");
+        Assert.True(await npm.GetPackageLockConfigValue("/opt/npm6/npm", Path.GetTempPath()));
+    }
+
     [Theory]
     [InlineData("fatal: unable to look up git.corp.test (port 9418) (Name or service not known)", "Can't access host: git.corp.test")]
     [InlineData("npm error request to https://npm.corp.test/pkg failed, reason: getaddrinfo ENOTFOUND", "Can't access host: https://npm.corp.test/pkg")]

@@ -63,13 +63,16 @@ public static class TestHost
     /// </summary>
     public static ScanArguments FailFast(TempFolder cache) => new()
     {
-        AdditionalScanArguments = { [DependencyType.Npm] = $"--fetch-retries=0 --cache {cache.Path}" }
+        AdditionalScanArguments = { [DependencyType.Npm] = $"--fetch-retries=0 --cache \"{cache.Path}\"" }
     };
 }
 
 public sealed class TempFolder : IDisposable
 {
-    public string Path { get; } = Directory.CreateTempSubdirectory("npm-module-").FullName;
+    /// <summary>
+    /// The name holds a space, so every command line that names a file in it must quote the path.
+    /// </summary>
+    public string Path { get; } = Directory.CreateTempSubdirectory("npm module-").FullName;
 
     public TempFolder Write(string relativePath, string content)
     {

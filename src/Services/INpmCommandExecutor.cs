@@ -8,7 +8,7 @@ public interface INpmCommandExecutor
 {
     Task<bool> IsNodeInstalled();
     Task<bool> IsNpmInstalled(string npmPath);
-    Task<bool> IsNpm6Installed();
+    Task<bool> IsNpm6Installed(string npmPath = "npm");
     Task<bool> GetPackageLockConfigValue(string npmPath, string dirPath);
     Task GeneratePackageLockFile(string npmPath, string dirPath, string configFilePath = null);
     Task GeneratePackageLockFileWithoutRegistry(string npmPath, string dirPath, string configFilePath = null);

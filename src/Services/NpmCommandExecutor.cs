@@ -92,9 +92,9 @@ public class NpmCommandExecutor : INpmCommandExecutor
     /// Takes the major version from output such as "6.14.4" and compares 6 &lt;= 6. Output without
     /// a numeric first part makes int.Parse throw.
     /// </summary>
-    public async Task<bool> IsNpm6Installed()
+    public async Task<bool> IsNpm6Installed(string npmPath = "npm")
     {
-        CommandResult processOutput = await _commandExecutor.ExecuteCommand(new CommandRequest("npm --version"));
+        CommandResult processOutput = await _commandExecutor.ExecuteCommand(new CommandRequest(npmPath + " --version"));
         return int.Parse(processOutput.Output.Trim().Split('.')[0]) <= 6;
     }
 
@@ -111,14 +111,13 @@ public class NpmCommandExecutor : INpmCommandExecutor
                 processOutput.Output);
         }
 
-        // The comparison is exact after lowercasing, so output with a trailing newline counts as
-        // false.
-        return processOutput.Output.ToLower() == "true";
+        // The comparison is exact after trimming and lowercasing.
+        return processOutput.Output.Trim().ToLower() == "true";
     }
 
     public async Task GeneratePackageLockFile(string npmPath, string dirPath, string configFilePath = null)
     {
-        if (await IsNpm6Installed())
+        if (await IsNpm6Installed(npmPath))
         {
             await GeneratePackageLockFile(npmPath, dirPath, CreatePackageLockFileFormatNpm6, configFilePath);
             return;
@@ -129,7 +128,7 @@ public class NpmCommandExecutor : INpmCommandExecutor
 
     public async Task GeneratePackageLockFileWithoutRegistry(string npmPath, string dirPath, string configFilePath = null)
     {
-        if (await IsNpm6Installed())
+        if (await IsNpm6Installed(npmPath))
         {
             await GeneratePackageLockFile(npmPath, dirPath, CreatePackageLockFileFormatNoRegistryNpm6, configFilePath);
             return;
@@ -140,7 +139,7 @@ public class NpmCommandExecutor : INpmCommandExecutor
 
     public async Task RunInstallCommand(string npmPath, string dirPath, string configFilePath = null)
     {
-        if (await IsNpm6Installed())
+        if (await IsNpm6Installed(npmPath))
         {
             await RunInstallCommand(npmPath, dirPath, InstallDependenciesCommandFormatNpm6, configFilePath);
             return;
@@ -151,7 +150,7 @@ public class NpmCommandExecutor : INpmCommandExecutor
 
     public async Task RunInstallCommandWithoutRegistry(string npmPath, string dirPath, string configFilePath = null)
     {
-        if (await IsNpm6Installed())
+        if (await IsNpm6Installed(npmPath))
         {
             await RunInstallCommand(npmPath, dirPath, InstallDependenciesCommandFormatNoRegistryNpm6, configFilePath);
             return;
@@ -167,7 +166,7 @@ public class NpmCommandExecutor : INpmCommandExecutor
     public async Task<NpmListResult> GenerateDependencyTree(string npmPath, string dirPath, ICollection<string>? workspaces)
     {
         Ensure.NotNullOrWhitespace(nameof(dirPath), dirPath);
-        bool isNpm6Installed = await IsNpm6Installed();
+        bool isNpm6Installed = await IsNpm6Installed(npmPath);
         
         NpmListResult? devDependencies = isNpm6Installed
             ? await GetDependencies(npmPath, dirPath, CreateDevDependencyTreeJsonNpm6, workspaces)
@@ -234,7 +233,7 @@ public class NpmCommandExecutor : INpmCommandExecutor
         string configurationFileFlag = "";
         if (!configFilePath.IsNullOrEmpty())
         {
-            configurationFileFlag += $"--userconfig {configFilePath} ";
+            configurationFileFlag += $"--userconfig \"{configFilePath}\" ";
         }
 
         return string.Format(installDependenciesCommandFormat, configurationFileFlag);
@@ -253,26 +252,26 @@ public class NpmCommandExecutor : INpmCommandExecutor
             return "";
         }
 
-        return $"--userconfig {configFilePath}";
+        return $"--userconfig \"{configFilePath}\"";
     }
 
     private static Exception ParseCreatePackageLockFileError(CommandResult processOutput, string createPackageLockFileFormat)
     {
-        Match gitMatch = Regex.Match(processOutput.Error, PrivateArtifactoryGitNotFoundErrorRegex);
-        if (!gitMatch.Success)
+        MatchCollection gitMatches = Regex.Matches(processOutput.Error, PrivateArtifactoryGitNotFoundErrorRegex);
+        if (gitMatches.Count == 0)
         {
-            Match npmMatch = Regex.Match(processOutput.Error, PrivateArtifactoryNotFoundErrorRegex);
-            if (!npmMatch.Success)
+            MatchCollection npmMatches = Regex.Matches(processOutput.Error, PrivateArtifactoryNotFoundErrorRegex);
+            if (npmMatches.Count == 0)
             {
                 return new InstallDependenciesFailureException("Failed to create package lock file", ResolvingModuleType.Npm, createPackageLockFileFormat, processOutput.Error, processOutput.Output);
             }
 
-            // Both patterns use group 1 for the host, so the npm match can stand in for the git
-            // match.
-            gitMatch = npmMatch;
+            // Both patterns use group 1 for the host, so the npm matches can stand in for the git
+            // matches.
+            gitMatches = npmMatches;
         }
 
-        IEnumerable<string> unableToResolveHosts = gitMatch.Groups[1].Captures.Select(x => "Can't access host: " + x.Value);
+        IEnumerable<string> unableToResolveHosts = gitMatches.Select(x => "Can't access host: " + x.Groups[1].Value);
 
         return new PrivateArtifactoryInaccessibleException($@"{"Failed to create package lock file"} {Environment.NewLine} {string.Join(Environment.NewLine, unableToResolveHosts)}", ResolvingModuleType.Npm, createPackageLockFileFormat, processOutput.Error, processOutput.Output);
     }
