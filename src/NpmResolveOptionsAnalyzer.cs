@@ -88,10 +88,12 @@ public sealed class NpmResolveOptionsAnalyzer : IResolveOptionsAnalyzer
                 {
                     // Nested packages are found by directory prefix, ended by a separator so that
                     // a root folder "a" does not match sibling folders such as "ab".
-                    string currentDirectory = Path.GetDirectoryName(currentPackageJson) ?? string.Empty;
+                    string currentDirectoryPrefix = Path.GetDirectoryName(currentPackageJson) is { Length: > 0 } currentDirectory
+                        ? currentDirectory + Path.DirectorySeparatorChar
+                        : string.Empty;
                     List<string> lernaPackageJsons = packageJsons
                         .Where(d => !d.EqualsIgnoreCase(currentPackageJson) &&
-                                    (Path.GetDirectoryName(d) + Path.DirectorySeparatorChar).StartsWith(currentDirectory == string.Empty ? string.Empty : currentDirectory + Path.DirectorySeparatorChar))
+                                    (Path.GetDirectoryName(d) + Path.DirectorySeparatorChar).StartsWith(currentDirectoryPrefix))
                         .ToList();
 
                     // Nested files are ignored as standalone files, although workspace children
