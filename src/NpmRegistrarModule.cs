@@ -27,6 +27,6 @@ public sealed class NpmRegistrarModule : Module
         // The name must match the DependencyResolver string in NpmResolutionConfiguration and the
         // name passed by NpmResolveOptions.
         builder.RegisterType<NpmDependencyResolver>()
-            .Named<IDependencyResolver>(nameof(NpmDependencyResolver));;
+            .Named<IDependencyResolver>(nameof(NpmDependencyResolver));
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
-using System.Collections.Generic;
 
 namespace Peldera.SourceResolver.Npm;
 
