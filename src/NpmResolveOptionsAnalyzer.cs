@@ -51,7 +51,7 @@ public sealed class NpmResolveOptionsAnalyzer : IResolveOptionsAnalyzer
         // Sorted by path length so that a root package.json is handled before the packages nested
         // under it.
         List<string> packageJsons = relativeFilePaths
-            .Where(path => Path.GetFileName(path).ToLower().EqualsIgnoreCase("package.json"))
+            .Where(path => Path.GetFileName(path).EqualsIgnoreCase("package.json"))
             .OrderBy(d => d.Length)
             .ToList();
 
