@@ -39,7 +39,7 @@ public sealed class LernaCommandExecutor : ILernaCommandExecutor
         // Exit code -1 is not treated as a failure here; only the other nonzero codes throw.
         if(processOutput.ExitCode != 0 && processOutput.ExitCode != -1)
         {
-            throw new InstallDependenciesFailureException($@"Could not bootstrap lerna project with command `{installCommand}`", ResolvingModuleType.Npm, installCommand, processOutput.Error, processOutput.Output);
+            throw new InstallDependenciesFailureException($"Could not bootstrap lerna project with command `{installCommand}`", ResolvingModuleType.Npm, installCommand, processOutput.Error, processOutput.Output);
         }
     }
 }

@@ -104,7 +104,7 @@ public class NpmCommandExecutor : INpmCommandExecutor
         if (processOutput.ExitCode != 0)
         {
             throw new PrerequisiteException(
-                $"Could not get package-lock config value",
+                "Could not get package-lock config value",
                 ResolvingModuleType.Npm,
                 $"{npmPath} config get package-lock",
                 processOutput.Error,
@@ -216,7 +216,7 @@ public class NpmCommandExecutor : INpmCommandExecutor
             var response = _restClient.Execute(request);
             // Any status other than 200 counts as unreachable, including redirects. A WebException
             // counts as unreachable too.
-            return !(response.StatusCode == HttpStatusCode.OK);
+            return response.StatusCode != HttpStatusCode.OK;
         }
         catch (WebException)
         {
@@ -273,7 +273,7 @@ public class NpmCommandExecutor : INpmCommandExecutor
 
         IEnumerable<string> unableToResolveHosts = gitMatches.Select(x => "Can't access host: " + x.Groups[1].Value);
 
-        return new PrivateArtifactoryInaccessibleException($@"{"Failed to create package lock file"} {Environment.NewLine} {string.Join(Environment.NewLine, unableToResolveHosts)}", ResolvingModuleType.Npm, createPackageLockFileFormat, processOutput.Error, processOutput.Output);
+        return new PrivateArtifactoryInaccessibleException($"Failed to create package lock file {Environment.NewLine} {string.Join(Environment.NewLine, unableToResolveHosts)}", ResolvingModuleType.Npm, createPackageLockFileFormat, processOutput.Error, processOutput.Output);
     }
 
     private async Task<NpmListResult> GetDependencies(string npmPath, string dirPath, string commandToExecute, ICollection<string>? workspaces)
@@ -353,7 +353,7 @@ public class NpmCommandExecutor : INpmCommandExecutor
         // still go on.
         if (processOutput.ExitCode != 0 && processOutput.ExitCode != 1)
         {
-            string command = $@"{npmPath} {installCommand}";
+            string command = $"{npmPath} {installCommand}";
             throw new InstallDependenciesFailureException("Could not install dependencies in NpmService", ResolvingModuleType.Npm, command, processOutput.Error, processOutput.Output);
         }
     }
