@@ -91,27 +91,27 @@ public sealed class NpmResolveOptionsAnalyzer : IResolveOptionsAnalyzer
                     string currentDirectoryPrefix = Path.GetDirectoryName(currentPackageJson) is { Length: > 0 } currentDirectory
                         ? currentDirectory + Path.DirectorySeparatorChar
                         : string.Empty;
-                    List<string> lernaPackageJsons = packageJsons
+                    List<string> nestedPackageJsons = packageJsons
                         .Where(d => !d.EqualsIgnoreCase(currentPackageJson) &&
                                     (Path.GetDirectoryName(d) + Path.DirectorySeparatorChar).StartsWith(currentDirectoryPrefix))
                         .ToList();
 
                     // Nested files are ignored as standalone files, although workspace children
                     // may still get their own entry below.
-                    dependencyResolutionConfiguration.IgnoreFiles.AddRange(lernaPackageJsons);
+                    dependencyResolutionConfiguration.IgnoreFiles.AddRange(nestedPackageJsons);
 
-                    foreach (string lernaPackageJson in lernaPackageJsons)
+                    foreach (string nestedPackageJson in nestedPackageJsons)
                     {
                         // Children get their own entry only for npm workspaces with no yarn.lock
                         // in the root. Under lerna or yarn, the root handles them.
                         if (!ExistsYarnLockInDirectory(workingDirectory) && !useLerna)
                         {
                             dependencyResolutionConfiguration.FileResolveConfigurations.Add(
-                                lernaPackageJson,
+                                nestedPackageJson,
                                 new NpmResolveOptions(false, false, false, null, workspacesProject));
                         }
 
-                        packageJsons.Remove(lernaPackageJson);
+                        packageJsons.Remove(nestedPackageJson);
                     }
 
                     // The current entry was already removed above, so the next pass moves on to
